@@ -54,7 +54,7 @@ namespace ReConnect
    
     private static bool Connect()
     {
-      string ip = "192.168.1.100";
+      string ip = Environment.GetEnvironmentVariable("MODBUS_IP") ?? "192.168.1.100";
       int port = 502;
 
       #region close
