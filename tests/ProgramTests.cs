@@ -58,15 +58,22 @@ namespace Tests
         static List<string> OverSerial(string project, string name, params string[] deviceArgs)
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            using var cable = new Run(folder, "socat", "pty,raw,echo=0,link=COM1", "pty,raw,echo=0,link=COM1.device");
-            for (int i = 0; i < 100 && !(File.Exists(folder + "/COM1") && File.Exists(folder + "/COM1.device")); i++)
-                Thread.Sleep(100);
-            using var device = deviceArgs == null ? null : new Run(folder, "dotnet", [Built("stubs/Device", "Device"), "COM1.device", .. deviceArgs]);
-            device?.WaitFor("ready");
-            using var program = new Run(folder, "dotnet", Built(project, name));
-            program.WaitFor("Press enter to exit....");
-            program.Enter();
-            return program.Output;
+            try
+            {
+                using var cable = new Run(folder, "socat", "pty,raw,echo=0,link=COM1", "pty,raw,echo=0,link=COM1.device");
+                for (int i = 0; i < 100 && !(File.Exists(folder + "/COM1") && File.Exists(folder + "/COM1.device")); i++)
+                    Thread.Sleep(100);
+                using var device = deviceArgs == null ? null : new Run(folder, "dotnet", [Built("stubs/Device", "Device"), "COM1.device", .. deviceArgs]);
+                device?.WaitFor("ready");
+                using var program = new Run(folder, "dotnet", Built(project, name));
+                program.WaitFor("Press enter to exit....");
+                program.Enter();
+                return program.Output;
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
