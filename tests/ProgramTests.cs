@@ -19,7 +19,7 @@ namespace Tests
         public Run(string folder, string file, params string[] args)
         {
             process.StartInfo = new ProcessStartInfo(file, args) { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-            process.OutputDataReceived += (sender, e) => lines.Add(e.Data ?? "");
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.Start();
             process.BeginOutputReadLine();
         }
